@@ -1,0 +1,7 @@
+namespace Assets.Script
+{
+    public enum GameState
+    {
+        Admin, Lineup, Calculation, Race, Brake, Score
+    }
+}
