@@ -134,7 +134,7 @@ namespace Assets.Script
         public bool lp2;
 
 
-        public ScalingSection(Plane p0, Plane? p1, Plane? p2)
+        public ScalingSection(Plane p0, Plane? p1 = null, Plane? p2 = null)
         {
             this.p0 = p0;
             if (p1.HasValue)
