@@ -401,6 +401,7 @@ public class Gui_Button : MonoBehaviour
 			if (!string.IsNullOrEmpty(filenameStl))
 			{
 				var tempThread = new Thread(() => exporter.NewExport(filenameStl, Galteto.ScalingSections, activeGalteto.ScaleValues));
+				tempThread.Start();
 			}
 		}
 
