@@ -81,7 +81,6 @@ namespace Assets.Script
                     Thread.Sleep(100);
                     var b = cmdStream.ReadResponse();
                     done[i] = true;
-                    break;
                 }
                 cmdStream.Flush();
                 cmdStream.Close();
@@ -114,18 +113,18 @@ namespace Assets.Script
                     result = result.Substring(index + findCmd.Length);
                     Console.WriteLine(result);
                     Debug.Log(result);
-                    string[] qstatResults2 = result.Split('\r');
+                    string[] qstatResults2 = result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                     for (int i = 0; i < modelIds.Length; i++) done[i] = false;
                     for (int i = 0; i < qstatResults2.Length; i++)
                     {
 
-                        string[] qstatResult = qstatResults2[i].Substring(1).Split(' ');
+                        string[] qstatResult = qstatResults2[i].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         if (qstatResult.Length == 11)
                         {
                             string jobDesc = qstatResult[3];
-                            int number = Convert.ToInt32(jobDesc[6] + "");
-                            if (modelIds[number] == (jobDesc.Substring(0, 6)))
+                            int number = Convert.ToInt32(jobDesc[7] + "");
+                            if (modelIds[number] == jobDesc)
                             {
                                 done[number] = true;
                             }
@@ -142,7 +141,7 @@ namespace Assets.Script
                 for (int i = 0; i < modelIds.Length; i++)
                 {
                     cmdStream.Write("cat " + ShellQuote("./" + modelIds[i] + "/result.dat"));
-                    results[i] = cmdStream.ReadResponse();
+                    results[i] = cmdStream.ReadResponse().Split('\r', '\n').FirstOrDefault(l => l.StartsWith("cd:")) ?? string.Empty;
                 }
 
 
