@@ -61,11 +61,6 @@ namespace UnityEngine
         {
             get { return this * (1f / (float)Math.Sqrt(Dot(this, this))); }
         }
-
-        public override string ToString()
-        {
-            return "(" + x + ", " + y + ", " + z + ")";
-        }
     }
 
     public struct Quaternion
