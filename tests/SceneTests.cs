@@ -4,6 +4,7 @@ using UnityEngine;
 using Xunit;
 
 // the scene that the console player builds, run in this process
+[Collection("GameObjects")]
 public class SceneTests : IClassFixture<Player>
 {
     private readonly Player player;

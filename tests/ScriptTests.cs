@@ -6,6 +6,8 @@ using Assets.Script;
 using UnityEngine;
 using Xunit;
 
+// in one collection with SceneTests: both make GameObjects, which Unity keeps in one list
+[Collection("GameObjects")]
 public class ScriptTests
 {
     private static readonly string Dir = Directory.CreateTempSubdirectory().FullName;
