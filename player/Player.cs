@@ -22,6 +22,8 @@ public class Player
             new Vector3(-0.8f, -0.25f, 1.6f), new Vector3(0.8f, -0.25f, 1.6f), new Vector3(-0.8f, -0.25f, -1.6f), new Vector3(0.8f, -0.25f, -1.6f)
         };
 
+    private static readonly string[] LightColors = { "red", "yellow", "green" };
+
     private readonly List<MonoBehaviour> scripts = new List<MonoBehaviour>();
     private readonly Dictionary<GameObject, WheelCollider[]> cars = new Dictionary<GameObject, WheelCollider[]>();
     private readonly Light[] lights;
@@ -29,7 +31,7 @@ public class Player
 
     public Player()
     {
-        lights = new[] { "red", "yellow", "green" }.Select(c => new GameObject("Spotlight_" + c).AddComponent<Light>()).ToArray();
+        lights = LightColors.Select(c => new GameObject("Spotlight_" + c).AddComponent<Light>()).ToArray();
         foreach (var light in lights)
         {
             light.enabled = false;
@@ -96,7 +98,7 @@ public class Player
         Send("Update");
         GUI.drawn.Clear();
         Send("OnGUI");
-        var lit = string.Join(" ", new[] { "red", "yellow", "green" }.Where((c, i) => lights[i].enabled));
+        var lit = string.Join(" ", LightColors.Where((c, i) => lights[i].enabled));
         return GUI.drawn.Concat(new[] { "lights: " + (lit == string.Empty ? "off" : lit) }).ToList();
     }
 
