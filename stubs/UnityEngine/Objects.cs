@@ -123,7 +123,17 @@ namespace UnityEngine
         public Vector3 position
         {
             get { return parent ? parent.position + parent.rotation * Vector3.Scale(parent.localScale, localPosition) : localPosition; }
-            set { localPosition = parent ? Quaternion.Inverse(parent.rotation) * (value - parent.position) : value; }
+            set
+            {
+                if (!parent)
+                {
+                    localPosition = value;
+                    return;
+                }
+                var local = Quaternion.Inverse(parent.rotation) * (value - parent.position);
+                var s = parent.localScale;
+                localPosition = new Vector3(local.x / s.x, local.y / s.y, local.z / s.z);
+            }
         }
 
         public void Rotate(float x, float y, float z)
