@@ -42,6 +42,20 @@ public class SceneTests : IClassFixture<Player>
     }
 
     [Fact]
+    public void MoveCutsTheTorquePastTheTopSpeedAndStillBrakesAgainstIt()
+    {
+        var car = new Galteto(GameObject.Find("galteto3"), "Cyan");
+        var wheels = new[] { "wcFL", "wcFR", "wcRL", "wcRR" }.Select(n => Child("galteto3", n).gameObject.GetComponent<WheelCollider>()).ToArray();
+        wheels[2].rpm = (float)((car.topSpeed + 10) * 1000 / (60 * 2 * System.Math.PI * wheels[2].radius));
+
+        car.Move(1f);
+        Assert.All(wheels, w => Assert.Equal(0, w.motorTorque));
+
+        car.Move(-1f);
+        Assert.All(wheels, w => Assert.Equal(car.maxBrakeTorque, w.brakeTorque));
+    }
+
+    [Fact]
     public void CcarTurnsTheWheelsWhileTheCarMoves()
     {
         var wheel = Child("galteto1", "wheelFL");
