@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using AssemblyCSharp;
@@ -99,10 +100,20 @@ public class ScriptTests
         part.AddComponent<Renderer>().materials = new[] { new Material { name = "body_stribro_mat (Instance)" }, new Material { name = Export.PROXY_MAT_NAME } };
 
         Export.WriteFileBinaryGOs(new[] { part }, new[] { mesh }, Dir + "/part.stl");
-        Export.WriteFileAsciiGOs(new[] { part }, new[] { mesh }, Dir + "/part.txt");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Export.WriteFileAsciiGOs(new[] { part }, new[] { mesh }, Dir + "/part.txt");
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
 
         Assert.Equal(2 * 3, Export.ReadBinaryFile(Dir + "/part.stl", Vector3.zero, new Vector3(1, 1, 1)).Length);
         Assert.Equal(2, File.ReadLines(Dir + "/part.txt").Count(l => l.StartsWith("facet normal")));
+        Assert.DoesNotContain(",", File.ReadAllText(Dir + "/part.txt"));
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using UnityEngine;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using Assets.Script;
 using System;
@@ -275,11 +276,11 @@ namespace AssemblyCSharp {
                     Vector3 v2 = woffset + totalquat * allvectors[i * 3 + 2];
                     Vector3 n = Vector3.Cross(v0 - v2, v1 - v2);
 
-                    sw.WriteLine("facet normal " + n.x + " " + n.y + " " + n.z);
+                    sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "facet normal {0} {1} {2}", n.x, n.y, n.z));
                     sw.WriteLine("outer loop");
-                    sw.WriteLine("vertex " + v0.x + " " + v0.y + " " + v0.z);
-                    sw.WriteLine("vertex " + v1.x + " " + v1.y + " " + v1.z);
-                    sw.WriteLine("vertex " + v2.x + " " + v2.y + " " + v2.z);
+                    sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "vertex {0} {1} {2}", v0.x, v0.y, v0.z));
+                    sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "vertex {0} {1} {2}", v1.x, v1.y, v1.z));
+                    sw.WriteLine(string.Format(CultureInfo.InvariantCulture, "vertex {0} {1} {2}", v2.x, v2.y, v2.z));
                     sw.WriteLine("endloop");
                     sw.WriteLine("endfacet");
                 }
