@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -609,7 +610,7 @@ public class Gui_Button : MonoBehaviour
 			{
 				if (parseCds[i].ToLower().StartsWith("cd:"))
 				{
-					tatras[i].Cd = Convert.ToSingle(parseCds[i].Substring(3));
+					tatras[i].Cd = Convert.ToSingle(parseCds[i].Substring(3), CultureInfo.InvariantCulture);
 				}
 				else
 				{	// calculate cd client side

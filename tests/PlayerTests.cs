@@ -9,13 +9,14 @@ using Xunit;
 // runs the console player as its users do, with typed input
 public class PlayerTests
 {
-    public static string Play(string typed, string dir)
+    public static string Play(string typed, string dir, string locale = "C.UTF-8")
     {
         var start = new ProcessStartInfo("dotnet", "\"" + AppContext.BaseDirectory + "Player.dll\"")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = dir
             };
         start.Environment["TMPDIR"] = dir + "/";
+        start.Environment["LC_ALL"] = locale;
         using (var player = Process.Start(start))
         {
             var output = player.StandardOutput.ReadToEndAsync();
@@ -45,13 +46,13 @@ public class PlayerTests
         return seen;
     }
 
-    // the Score screen's lines as place, name and Cd; checks that the places follow the Cd
+    // the Score screen's lines as place, name and Cd (with a decimal point or comma); checks that the places follow the Cd
     public static List<Tuple<int, string, float>> Score(string output)
     {
         var score = output.Substring(output.LastIndexOf("== Results ==")).Split('\n').Skip(1).TakeWhile(l => !l.StartsWith("[")).Select(l =>
             {
                 var parts = l.Split(new[] { ". ", "  Cd=" }, StringSplitOptions.None);
-                return Tuple.Create(int.Parse(parts[0]), parts[1], float.Parse(parts[2], CultureInfo.InvariantCulture));
+                return Tuple.Create(int.Parse(parts[0]), parts[1], float.Parse(parts[2].Replace(',', '.'), CultureInfo.InvariantCulture));
             }).ToList();
         Assert.Equal(4, score.Count);
         Assert.Equal(1, score[0].Item1);

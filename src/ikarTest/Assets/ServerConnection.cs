@@ -123,8 +123,8 @@ namespace Assets.Script
                         if (qstatResult.Length == 11)
                         {
                             string jobDesc = qstatResult[3];
-                            int number = Convert.ToInt32(jobDesc[7] + "");
-                            if (modelIds[number] == jobDesc)
+                            int number = Array.IndexOf(modelIds, jobDesc);
+                            if (number >= 0)
                             {
                                 done[number] = true;
                             }
@@ -182,6 +182,10 @@ namespace Assets.Script
                             retries--;
                             i--;
                         }  
+                        else
+                        {
+                            throw;
+                        }
                     }
                 }
                 scp.Disconnect();
@@ -228,6 +232,10 @@ namespace Assets.Script
                                     retries--;
                                     i--;
                                 }
+                                else
+                                {
+                                    throw;
+                                }
                             }
                         }
                         scp.Disconnect();
@@ -241,33 +249,27 @@ namespace Assets.Script
                         string test1ss = "cd " + ShellQuote(modelIds[i]) + " && echo hallo1 >> file.txt && sed -i " +
                                          ShellQuote("s/???/" + SedReplacement(modelIds[i]) + "/g") + " run.pbs && echo hallo2 >> file.txt && qsub run.pbs";
 
-                        string test1s = "cd " + ShellQuote(modelIds[i]) + " && qsub run.pbs";
-
-                        string test1 = "qsub " + ShellQuote("./" + modelIds[i] + "/run.pbs");
                         var res = cmd.RunCommand(test1ss).Result;
 
-                        var res1 = cmd.RunCommand(test1s).Result;
-                        var res2 = cmd.RunCommand(test1).Result;
-                        done[i] = res + res1 + res2 != "asdf";
+                        done[i] = res != "asdf";
 
                     }
 
                     while (done.Any(x => x))
                     {
                         Thread.Sleep(1000);
-                        string result =
-                            new StreamReader(cmd.RunCommand("qstat -a -u " + ShellQuote(username)).OutputStream).ReadToEnd();
+                        string result = cmd.RunCommand("qstat -a -u " + ShellQuote(username)).Result;
                         string[] qstatResults = result.Split('\n');
                         for (int i = 0; i < modelIds.Length; i++) done[i] = false;
                         for (int i = 0; i < qstatResults.Length; i++)
                         {
 
-                            string[] qstatResult = qstatResults[i].Split(' ');
+                            string[] qstatResult = qstatResults[i].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                             if (qstatResult.Length == 11)
                             {
                                 string jobDesc = qstatResult[3];
-                                int number = Convert.ToInt32(jobDesc[6] + "");
-                                if (modelIds[number] == (jobDesc.Substring(0, 6)))
+                                int number = Array.IndexOf(modelIds, jobDesc);
+                                if (number >= 0)
                                 {
                                     done[number] = true;
                                 }
