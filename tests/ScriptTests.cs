@@ -84,9 +84,9 @@ public class ScriptTests
         Assert.True(Length(Export.ReadBinaryFile(Dir + "/longer.stl", Vector3.zero, new Vector3(1, 1, 1))) > Length(car) + 0.1f);
 
         var res = System.AppContext.BaseDirectory + "Resources/";
-        var fromFiles = MorthGalteto.LoadFromFile(
+        var fromFiles = MorphGalteto.LoadFromFile(
             res + "body.bytes", res + "front_left.bytes", res + "front_right.bytes", res + "rear_left.bytes", res + "rear_right.bytes");
-        MorthGalteto.WriteToFile(fromFiles, Dir + "/fromFiles.stl");
+        MorphGalteto.WriteToFile(fromFiles, Dir + "/fromFiles.stl");
         Assert.Equal(File.ReadAllBytes(Dir + "/car.stl"), File.ReadAllBytes(Dir + "/fromFiles.stl"));
     }
 

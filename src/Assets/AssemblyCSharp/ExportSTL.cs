@@ -9,11 +9,11 @@ namespace AssemblyCSharp {
     public class Export {
         public const string PROXY_MAT_NAME = "proxy (Instance)";
 
-        private MorthGalteto masterGalteto;
+        private MorphGalteto masterGalteto;
 
         public Export()
         {
-            masterGalteto = MorthGalteto.LoadFromAssets();
+            masterGalteto = MorphGalteto.LoadFromAssets();
         }
 
         public static Quaternion totalquat = Quaternion.Euler(0.0f, 90.0f, 90.0f);
@@ -197,9 +197,9 @@ namespace AssemblyCSharp {
 
         public void NewExport(string filenameOut, ScalingSection[] appliedScalingSections, float[] scalingValues)
         {
-            MorthGalteto t = new MorthGalteto(masterGalteto);
+            MorphGalteto t = new MorphGalteto(masterGalteto);
             t.ApplyScaling(appliedScalingSections, scalingValues);
-            MorthGalteto.WriteToFile(t, filenameOut);
+            MorphGalteto.WriteToFile(t, filenameOut);
             return;
         }
 

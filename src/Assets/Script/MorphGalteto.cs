@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Assets.Script
 {
-    class MorthGalteto
+    class MorphGalteto
     {
         readonly Vector3[] _wheelFl;
         readonly Vector3[] _wheelFr;
@@ -14,13 +14,13 @@ namespace Assets.Script
         readonly Vector3[] _wheelRr;
         Vector3[] _body;
 
-        public MorthGalteto(MorthGalteto mt)
+        public MorphGalteto(MorphGalteto mt)
             : this(
             (Vector3[])mt._body.Clone(), (Vector3[])mt._wheelFl.Clone(), (Vector3[])mt._wheelFr.Clone(), (Vector3[])mt._wheelRl.Clone(), (Vector3[])mt._wheelRr.Clone())
         {
         }
 
-        public MorthGalteto(Vector3[] body, Vector3[] wheelFl, Vector3[] wheelFr, Vector3[] wheelRl, Vector3[] wheelRr)
+        public MorphGalteto(Vector3[] body, Vector3[] wheelFl, Vector3[] wheelFr, Vector3[] wheelRl, Vector3[] wheelRr)
         {
             _body = body;
             _wheelFl = wheelFl;
@@ -38,20 +38,20 @@ namespace Assets.Script
             get { return new[] { _body, _wheelFl, _wheelFr, _wheelRl, _wheelRr }; }
         }
 
-        public static void WriteToFile(MorthGalteto mt, String filename)
+        public static void WriteToFile(MorphGalteto mt, String filename)
         {
             Export.WriteFileBinary(mt.AllVectors, filename, Export.getOffsetFromMinMax(mt.AllVectors));
         }
 
-        public static MorthGalteto LoadFromFile(string body, string wheelFl, string wheelFr, string wheelRl, string wheelRr)
+        public static MorphGalteto LoadFromFile(string body, string wheelFl, string wheelFr, string wheelRl, string wheelRr)
         {
-            return new MorthGalteto(Export.ReadBinaryFile(body, Offset, PreScale), Export.ReadBinaryFile(wheelFl, Offset, PreScale),
+            return new MorphGalteto(Export.ReadBinaryFile(body, Offset, PreScale), Export.ReadBinaryFile(wheelFl, Offset, PreScale),
                 Export.ReadBinaryFile(wheelFr, Offset, PreScale), Export.ReadBinaryFile(wheelRl, Offset, PreScale), Export.ReadBinaryFile(wheelRr, Offset, PreScale));
         }
 
-        public static MorthGalteto LoadFromAssets()
+        public static MorphGalteto LoadFromAssets()
         {
-             return new MorthGalteto(Export.ReadBinaryAsset("body", Offset, PreScale), Export.ReadBinaryAsset("front_left", Offset, PreScale),
+             return new MorphGalteto(Export.ReadBinaryAsset("body", Offset, PreScale), Export.ReadBinaryAsset("front_left", Offset, PreScale),
                 Export.ReadBinaryAsset("front_right", Offset, PreScale),
                 Export.ReadBinaryAsset("rear_left", Offset, PreScale), Export.ReadBinaryAsset("rear_right", Offset, PreScale));
         }
