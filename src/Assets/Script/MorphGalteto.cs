@@ -85,11 +85,6 @@ namespace Assets.Script
 
         static Vector3[] VectorScaling(ScalingSection[] appliedScalingSections, float[] scalingValues, Vector3[] oris)
         {
-            Quaternion rot = Quaternion.identity;
-            Quaternion rot2 = Quaternion.identity;
-            Vector3 scale = new Vector3(1, 1, 1) ;
-            Vector3 scale2 = new Vector3(1, 1, 1);
-            Vector3 offset = new Vector3(0, 0, 0);
             var vs = (Vector3[])oris.Clone();
             for (int i = 0; i < appliedScalingSections.Length; i++)
             {
@@ -98,24 +93,24 @@ namespace Assets.Script
                 if (sv == 1) continue;
                 for (int j = 0; j < vs.Length; j++)
                 {
-                    var v = Vector3.Scale(rot * oris[j], scale) + offset;
+                    var v = oris[j];
                     if (!ss.lp1 || ss.p1.GetSide(v))
                     {
                         if (!ss.lp2 || !ss.p2.GetSide(v))
                         {
                             var d = ss.p0.GetDistanceToPoint(v);
-                            vs[j] = vs[j] + Vector3.Scale(d * (rot2 * ss.p0.normal) * (sv - 1), scale2);
+                            vs[j] = vs[j] + d * ss.p0.normal * (sv - 1);
                             continue;
                         }
                     }
                     if (ss.lp2 && ss.p2.GetSide(v))
                     {
                         var d = ss.p0.distance - ss.p2.distance;
-                        vs[j] = vs[j] + Vector3.Scale(d * (rot2 * ss.p0.normal) * (sv - 1), scale2);
+                        vs[j] = vs[j] + d * ss.p0.normal * (sv - 1);
                     } else if(ss.lp1 && !ss.p1.GetSide(v))
                     {
                         var d = ss.p0.distance - ss.p1.distance;
-                        vs[j] = vs[j] + Vector3.Scale(d * (rot2 * ss.p0.normal) * (sv - 1), scale2);
+                        vs[j] = vs[j] + d * ss.p0.normal * (sv - 1);
                     }
 
                 }
