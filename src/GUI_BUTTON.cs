@@ -68,25 +68,25 @@ public class Gui_Button : MonoBehaviour
 	private bool finishCam = false;
 
 	private static readonly Vector3 LineupCameraOffset = new Vector3(-10, 1.8f, 3);
-	private static readonly Quaternion LineupCameraQuateration = Quaternion.Euler(10, -30, 0);
+	private static readonly Quaternion LineupCameraQuaternion = Quaternion.Euler(10, -30, 0);
 
 	private static readonly Vector3 RaceCameraOffset = new Vector3(20, 3f, -12);
-	private static readonly Quaternion RaceCameraQuateration = Quaternion.Euler(8, -45, 0);
+	private static readonly Quaternion RaceCameraQuaternion = Quaternion.Euler(8, -45, 0);
 
 	private static readonly Vector3 FinishGaltetoCameraOffset = new Vector3(14, 3f, -18);
-	private static readonly Quaternion FinishGaltetoCameraQuateration = Quaternion.Euler(8, -45, 0);
+	private static readonly Quaternion FinishGaltetoCameraQuaternion = Quaternion.Euler(8, -45, 0);
 
 	private static readonly Vector3 RaceDriverCameraOffset = new Vector3(0,  3f, 15);
-	private static readonly Quaternion RaceDriverCameraQuateration = Quaternion.Euler(10, 180, 0);
+	private static readonly Quaternion RaceDriverCameraQuaternion = Quaternion.Euler(10, 180, 0);
 
 	private static readonly Vector3 StartCameraOffset = new Vector3(1387.7545f, 5, 3690);
-	private static readonly Quaternion StartCameraQuateration = Quaternion.Euler(6, 180, 0);
+	private static readonly Quaternion StartCameraQuaternion = Quaternion.Euler(6, 180, 0);
 
 	private static readonly Vector3 FinishCameraOffset = new Vector3(1387.7545f, 5, 2870);
-	private static readonly Quaternion FinishCameraQuateration = Quaternion.Euler(6, 0, 0);
+	private static readonly Quaternion FinishCameraQuaternion = Quaternion.Euler(6, 0, 0);
 
 	private static readonly Vector3 DriverCameraOffset = new Vector3(1387.7545f, 5, 3690);
-	private static readonly Quaternion DriverCameraQuateration = Quaternion.Euler(0, 180, 0);
+	private static readonly Quaternion DriverCameraQuaternion = Quaternion.Euler(0, 180, 0);
 
 	private const float CarY = 1.1441f;
 
@@ -286,13 +286,13 @@ public class Gui_Button : MonoBehaviour
 	void SetMainCamFinish()
 	{
 		mainCam.transform.position = FinishCameraOffset;
-		mainCam.transform.rotation = FinishCameraQuateration;
+		mainCam.transform.rotation = FinishCameraQuaternion;
 	}
 
 	void SetMainCamStart()
 	{
 		mainCam.transform.position = StartCameraOffset;
-		mainCam.transform.rotation = StartCameraQuateration;
+		mainCam.transform.rotation = StartCameraQuaternion;
 	}
 
 	void SetToScore()
@@ -502,7 +502,7 @@ public class Gui_Button : MonoBehaviour
 	void SetMainCamLineupActiveGalteto()
 	{
 		mainCam.transform.position = (activeGalteto.Position + LineupCameraOffset);
-		mainCam.transform.rotation = (activeGalteto.Rotation * LineupCameraQuateration);
+		mainCam.transform.rotation = (activeGalteto.Rotation * LineupCameraQuaternion);
 	}
 
 	void SetMainCamRaceActiveGalteto()
@@ -511,20 +511,20 @@ public class Gui_Button : MonoBehaviour
 		tep.z = activeGalteto.Position.z;
 
 		mainCam.transform.position = (tep + RaceCameraOffset);
-		mainCam.transform.rotation = (activeGalteto.Rotation * RaceCameraQuateration);
+		mainCam.transform.rotation = (activeGalteto.Rotation * RaceCameraQuaternion);
 	}
 
 	void SetMainCamFinishActiveGalteto()
 	{
 		mainCam.transform.position = (activeGalteto.Position + FinishGaltetoCameraOffset);
-		mainCam.transform.rotation = (activeGalteto.Rotation * FinishGaltetoCameraQuateration);
+		mainCam.transform.rotation = (activeGalteto.Rotation * FinishGaltetoCameraQuaternion);
 	}
 
 
 	void SetMainCamDriverRaceActiveGalteto()
 	{
 		mainCam.transform.position = (activeGalteto.Position + RaceDriverCameraOffset);
-		mainCam.transform.rotation = (activeGalteto.Rotation * RaceDriverCameraQuateration);
+		mainCam.transform.rotation = (activeGalteto.Rotation * RaceDriverCameraQuaternion);
 	}
 
 	void SetToStart()
