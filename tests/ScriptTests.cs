@@ -133,8 +133,8 @@ public class ScriptTests
     public void BoxHoldsItsInsideAndEdges()
     {
         var box = new Box(new Vector3(1, 1, 1), new Vector3(1, 2, 3));
-        Assert.True(box.IsInsidie(new Vector3(1.5f, 2, 3)));
-        Assert.True(box.IsInsidie(new Vector3(2, 3, 4)));
-        Assert.False(box.IsInsidie(new Vector3(1.5f, 3.1f, 3)));
+        Assert.True(box.IsInside(new Vector3(1.5f, 2, 3)));
+        Assert.True(box.IsInside(new Vector3(2, 3, 4)));
+        Assert.False(box.IsInside(new Vector3(1.5f, 3.1f, 3)));
     }
 }

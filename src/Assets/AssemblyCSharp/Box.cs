@@ -12,7 +12,7 @@ namespace AssemblyCSharp {
             this.size = size;
         }
 
-        public bool IsInsidie(Vector3 point)
+        public bool IsInside(Vector3 point)
         {
             Vector3 end = this.start + this.size;
             return this.start.x <= point.x && point.x <= end.x &&

@@ -260,9 +260,9 @@ namespace AssemblyCSharp {
         public static void WriteFileAsciiGOs(GameObject[] gos, Mesh[] meshes, string filepath)
         {
             Vector3[] allvectors = CollectVectors(gos, meshes);
-            float nywoffset = -(allvectors.Min(x => x.x));
-            float nzwoffset = -(allvectors.Min(x => x.z));
-            Vector3 woffset = new Vector3(nywoffset, 0, nzwoffset);
+            float xoffset = -(allvectors.Min(x => x.x));
+            float zoffset = -(allvectors.Min(x => x.z));
+            Vector3 woffset = new Vector3(xoffset, 0, zoffset);
 
             FileStream fs = new FileStream(filepath, FileMode.Create);
             StreamWriter sw = new StreamWriter(fs);
