@@ -200,7 +200,6 @@ namespace AssemblyCSharp {
             MorphGalteto t = new MorphGalteto(masterGalteto);
             t.ApplyScaling(appliedScalingSections, scalingValues);
             MorphGalteto.WriteToFile(t, filenameOut);
-            return;
         }
 
         public static Vector3[] ReadBinaryAsset(string assetName, Vector3 offset, Vector3 prescale)

@@ -41,7 +41,7 @@ namespace Assets.Script
                 cmdStream.RemoveTerminalEmulationCharacters = true;
 
                 cmdStream.Flush();
-                var a = cmdStream.ReadResponse();
+                cmdStream.ReadResponse();
 
                 string result;
                 string[] results = new string[modelIds.Length];
@@ -70,16 +70,16 @@ namespace Assets.Script
                     //Punkt 9 Vom Tutorial, "sed" ist zum den existierenden Text ersetzen (Poergrammnname bei uns)
                     cmdStream.Write("cd " + ShellQuote(modelIds[i]));
                     Thread.Sleep(100);
-                    var x = cmdStream.ReadResponse();
+                    cmdStream.ReadResponse();
                     cmdStream.Write("sed -i " + ShellQuote("s/???/" + SedReplacement(modelIds[i]) + "/g") + " run.pbs");
                     Thread.Sleep(100);
-                    var y = cmdStream.ReadResponse();
+                    cmdStream.ReadResponse();
                     cmdStream.Write("qsub run.pbs");
                     Thread.Sleep(100);
-                    var z = cmdStream.ReadResponse();
+                    cmdStream.ReadResponse();
                     cmdStream.Write("cd ..");
                     Thread.Sleep(100);
-                    var b = cmdStream.ReadResponse();
+                    cmdStream.ReadResponse();
                     done[i] = true;
                 }
                 cmdStream.Flush();
@@ -101,7 +101,6 @@ namespace Assets.Script
                 result = result.Substring(index + findCmd.Length);
                 Console.WriteLine(result);
                 Debug.Log(result);
-                string[] qstatResults = result.Split('\r');
 
                 while (done.Any(x => x))
                 {
@@ -113,13 +112,13 @@ namespace Assets.Script
                     result = result.Substring(index + findCmd.Length);
                     Console.WriteLine(result);
                     Debug.Log(result);
-                    string[] qstatResults2 = result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] qstatResults = result.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
 
                     for (int i = 0; i < modelIds.Length; i++) done[i] = false;
-                    for (int i = 0; i < qstatResults2.Length; i++)
+                    for (int i = 0; i < qstatResults.Length; i++)
                     {
 
-                        string[] qstatResult = qstatResults2[i].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] qstatResult = qstatResults[i].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                         if (qstatResult.Length == 11)
                         {
                             string jobDesc = qstatResult[3];
@@ -246,10 +245,10 @@ namespace Assets.Script
                     {
 
 
-                        string test1ss = "cd " + ShellQuote(modelIds[i]) + " && echo hallo1 >> file.txt && sed -i " +
+                        string submitCmd = "cd " + ShellQuote(modelIds[i]) + " && echo hallo1 >> file.txt && sed -i " +
                                          ShellQuote("s/???/" + SedReplacement(modelIds[i]) + "/g") + " run.pbs && echo hallo2 >> file.txt && qsub run.pbs";
 
-                        var res = cmd.RunCommand(test1ss).Result;
+                        var res = cmd.RunCommand(submitCmd).Result;
 
                         done[i] = res != "asdf";
 
