@@ -457,7 +457,7 @@ public class Gui_Button : MonoBehaviour
 		for (int i = 0; i < activeGalteto.ScaleSliderValues.Length; i++)
 		{
 			var value = GUI.HorizontalSlider(
-				new Rect(Screen.width - SIDE_OFFSET - SLIDER_WIDTH, posY2, 100, SLIDER_HEIGHT),
+				new Rect(Screen.width - SIDE_OFFSET - SLIDER_WIDTH, posY2, SLIDER_WIDTH, SLIDER_HEIGHT),
 				activeGalteto.ScaleSliderValues[i],
 				Galteto.ScaleSliderMinValues[i],
 				Galteto.ScaleSliderMaxValues[i]);
@@ -650,13 +650,13 @@ public class Gui_Button : MonoBehaviour
 		GUI.Box(new Rect(0, 0, 300, 160), "Calculation in Progress");
 
 		int posY = CAPTION_OFFSET;
-		GUI.Label(new Rect(TOP_OFFSET, posY, 260, 25), "Calculation of 1. Car.... " + (jobsRunning[0] ? "pending" : "finished"));
+		GUI.Label(new Rect(TOP_OFFSET, posY, CALCULATION_TEXTFIELD_WIDTH, LABEL_HEIGHT), "Calculation of 1. Car.... " + (jobsRunning[0] ? "pending" : "finished"));
 		posY += BUTTON_OFFSET;
-		GUI.Label(new Rect(TOP_OFFSET, posY, 260, 25), "Calculation of 2. Car.... " + (jobsRunning[1] ? "pending" : "finished"));
+		GUI.Label(new Rect(TOP_OFFSET, posY, CALCULATION_TEXTFIELD_WIDTH, LABEL_HEIGHT), "Calculation of 2. Car.... " + (jobsRunning[1] ? "pending" : "finished"));
 		posY += BUTTON_OFFSET;
-		GUI.Label(new Rect(TOP_OFFSET, posY, 260, 25), "Calculation of 3. Car.... " + (jobsRunning[2] ? "pending" : "finished"));
+		GUI.Label(new Rect(TOP_OFFSET, posY, CALCULATION_TEXTFIELD_WIDTH, LABEL_HEIGHT), "Calculation of 3. Car.... " + (jobsRunning[2] ? "pending" : "finished"));
 		posY += BUTTON_OFFSET;
-		GUI.Label(new Rect(TOP_OFFSET, posY, 260, 25), "Calculation of 4. Car.... " + (jobsRunning[3] ? "pending" : "finished"));
+		GUI.Label(new Rect(TOP_OFFSET, posY, CALCULATION_TEXTFIELD_WIDTH, LABEL_HEIGHT), "Calculation of 4. Car.... " + (jobsRunning[3] ? "pending" : "finished"));
 		posY += BUTTON_OFFSET;
 
 		GUI.EndGroup();
@@ -678,7 +678,7 @@ public class Gui_Button : MonoBehaviour
 		int place = 1;
 		for (int i = 0; i < result.Length; i++)
 		{
-			GUI.Label(new Rect(TOP_OFFSET, posY, 260, 25), place + ". " + result[i].Name + "  Cd=" + result[i].Cd);
+			GUI.Label(new Rect(TOP_OFFSET, posY, 260, LABEL_HEIGHT), place + ". " + result[i].Name + "  Cd=" + result[i].Cd);
 			posY += BUTTON_OFFSET;
 
 			if (i < result.Length - 1 && result[i].Cd != result[i+1].Cd)
